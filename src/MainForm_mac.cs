@@ -487,7 +487,7 @@ partial class MainForm : PForm {
     }
     string ProcessorArgs() {   // shared by both paths
         StringBuilder sb = new StringBuilder();
-        if (_mode == Mode.Realworld) sb.Append("-p realesrgan -s ").Append(Factor);
+        if (_mode == Mode.Upscale) sb.Append("-p realesrgan -s ").Append(Factor);
         else if (_mode == Mode.Anime) sb.Append("-p realcugan -s ").Append(Factor);
         else sb.Append("-p rife -m ").Append(Factor);
         sb.Append(QualityArgs());

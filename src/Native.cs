@@ -13,6 +13,10 @@ namespace PacaScale {
         /// </summary>
         public struct RECT { public int L, T, R, B; }
 
+        public const int WM_DPICHANGED = 0x02E0;
+        public const uint SWP_NOZORDER = 0x0004;
+        public const uint SWP_NOACTIVATE = 0x0010;
+
         [DllImport("user32.dll")]
         public static extern bool SetProcessDpiAwarenessContext(IntPtr value);
         [DllImport("user32.dll")]

@@ -65,7 +65,7 @@ namespace PacaScale
             };
 
             _seg = new Segmented { Surface = SurfChrome, TabIndex = 0, AccessibleName = "Media type" };
-            _seg.SetItems("Video", "Image");
+            _seg.SetItems(new[] { "Video", "Image" });
             _seg.SelectedChanged += (s, e) => OnSegmentChanged();
             _btnTheme = new PButton { Text = "Dark", Kind = BtnKind.Plain, Quiet = true, Icon = Ico.Moon, IconOnly = true, Surface = SurfChrome, TabIndex = 1 };
             _btnTheme.Click += (s, e) => SetTheme(!_dark, true);
@@ -214,7 +214,7 @@ namespace PacaScale
             _cboQuality.SelectedChanged += delegate { _qualityWanted[(int)_mode] = _cboQuality.SelectedText; SaveSettings(); };
             _lblSaveAs = RowLabel("Save as");
             _cboFormat = new MenuPicker { AlignRight = true, AccessibleName = "Save as file format", Surface = SurfCard, TabIndex = 2 };
-            _cboFormat.SetItems("MP4 (most compatible)", "MKV (best for large / HEVC)");
+            _cboFormat.SetItems(new[] { "MP4 (most compatible)", "MKV (best for large / HEVC)" });
             _cboFormat.SelectedChanged += delegate { RefreshOutputName(); SaveSettings(); };
             _lblSaveTo = RowLabel("Save to");
             _txtOutput = new PathField { Surface = SurfCard, TabIndex = 3 };
@@ -308,7 +308,7 @@ namespace PacaScale
                 catch { name = path; dir = ""; }
             }
             _drop.WantImage = _inputIsImage;
-            _drop.Kind = Batch ? ChipKind.Batch : (_inputIsImage ? ChipKind.Image : ChipKind.Video);
+            _drop.Kind = Batch ? ChipKind.Files : (_inputIsImage ? ChipKind.Image : ChipKind.Video);
             _drop.SetState(has, name, dir, _resHint.Text, _resHint.ForeColor);
             _btnBrowse.Text = has ? "Change…" : "Browse…";
             _btnBrowse.Kind = has ? BtnKind.Outline : BtnKind.Tinted;
