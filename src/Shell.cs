@@ -76,7 +76,8 @@ namespace PacaScale
         }
 
         private static ITaskbarList3 _list;
-        private static bool _failed;
+        // The interface exists only on Windows; elsewhere even trying to create it can abort the runtime.
+        private static bool _failed = Environment.OSVersion.Platform != PlatformID.Win32NT;
 
         private static ITaskbarList3 List()
         {

@@ -26,6 +26,12 @@ namespace PacaScale.Tests
             Directory.CreateDirectory(Temp);
             // Account state goes to a folder of the run's own; no licence key is ever written.
             Environment.SetEnvironmentVariable("PACASCALE_ACCOUNT_DIR", Path.Combine(Temp, "account"));
+        }
+
+        /// <summary>Settings as on a first start, with the intro off and the tour done.</summary>
+        public static void FreshSettings()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Brivavio\PacaScale", false);
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Brivavio\PacaScale"))
             {
                 k.SetValue("Intro", 0);
@@ -34,6 +40,13 @@ namespace PacaScale.Tests
         }
 
         public static MainForm Open(params string[] files)
+        {
+            FreshSettings();
+            return Reopen(files);
+        }
+
+        /// <summary>Opens the window again on the settings the last one left.</summary>
+        public static MainForm Reopen(params string[] files)
         {
             MainForm f = new MainForm(files);
             Set(f, "_exeDir", Dir);
