@@ -396,6 +396,9 @@ namespace PacaScale
             // A pick made in this session wins over the registry. A registry value is cached after
             // it is first read.
             if (_qualityWanted.TryGetValue((int)_mode, out name)) { return name; }
+            // LoadSettings holds the key open and restores the pick itself. Under Mono, closing a
+            // second handle on that key would leave LoadSettings' handle reading nothing.
+            if (!_loaded) { return null; }
             try
             {
                 using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RegKey))
