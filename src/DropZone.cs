@@ -80,15 +80,14 @@ namespace PacaScale
             if (!_has && e.Button == MouseButtons.Left && BrowseRequested != null) BrowseRequested(this, EventArgs.Empty);
         }
 
+        protected override Color Fill { get { return FillNow; } }
+
         protected override void OnPaint(PaintEventArgs e)
         {
+            base.OnPaint(e);
             Graphics g = e.Graphics;
-            g.SmoothingMode = SmoothingMode.AntiAlias; g.PixelOffsetMode = PixelOffsetMode.Half;
-            using (SolidBrush b = new SolidBrush(UI.Bg)) g.FillRectangle(b, ClientRectangle);
             RectangleF r = new RectangleF(0.5F, 0.5F, Width - 1F, Height - 1F - ShadowRoom);
             float rr = UI.Sf(Radius);
-            UI.SoftShadow(g, r, rr, 1.0);
-            UI.FillRound(g, FillNow, r, rr);
             Color edge = UI.Mix(UI.Hairline, UI.A(Color.FromArgb(255, UI.Accent), 0.8), Math.Max(_dragA.Value, _pulse.Value));
             if (_has) UI.StrokeRound(g, edge, r, rr, 1F);
             else
@@ -137,17 +136,29 @@ namespace PacaScale
     /// <summary>The line icons, drawn from a 16-unit design grid scaled into the given box.</summary>
     internal static class Icons
     {
-        public static void Draw(Graphics g, Ico ico, RectangleF r, Color c)
+        /// <summary>
+        /// Sets up a round-capped pen and a brush in colour c, and grid-to-box mappers for points
+        /// (P) and rectangles (R), with antialiasing on only for the drawing itself.
+        /// </summary>
+        private static void Grid(Graphics g, RectangleF r, Color c,
+            Action<Pen, SolidBrush, Func<float, float, PointF>, Func<float, float, float, float, RectangleF>> draw)
         {
-            if (ico == Ico.None || r.Width <= 0) return;
+            if (r.Width <= 0) return;
             float k = r.Width / 16F;
             SmoothingMode sm = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (Pen p = new Pen(c, Math.Max(1.2F, 1.6F * k)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
             using (SolidBrush b = new SolidBrush(c))
+                draw(p, b, (x, y) => new PointF(r.X + x * k, r.Y + y * k), (x, y, w, h) => new RectangleF(r.X + x * k, r.Y + y * k, w * k, h * k));
+            g.SmoothingMode = sm;
+        }
+
+        public static void Draw(Graphics g, Ico ico, RectangleF r, Color c)
+        {
+            if (ico == Ico.None) return;
+            float k = r.Width / 16F;
+            Grid(g, r, c, (p, b, P, R) =>
             {
-                Func<float, float, PointF> P = (x, y) => new PointF(r.X + x * k, r.Y + y * k);
-                Func<float, float, float, float, RectangleF> R = (x, y, w, h) => new RectangleF(r.X + x * k, r.Y + y * k, w * k, h * k);
                 switch (ico)
                 {
                     case Ico.ChevDown: g.DrawLines(p, new[] { P(4, 6), P(8, 10), P(12, 6) }); break;
@@ -206,21 +217,14 @@ namespace PacaScale
                         using (GraphicsPath rp = UI.Round(R(3.5F, 7.5F, 9, 7), 1.5F * k)) g.FillPath(b, rp);
                         break;
                 }
-            }
-            g.SmoothingMode = sm;
+            });
         }
 
         /// <summary>The mode glyphs: outward corners for Upscale, a sparkle for Anime, motion lines for Smooth.</summary>
         public static void DrawMode(Graphics g, Mode mode, RectangleF r, Color c)
         {
-            if (r.Width <= 0) return;
-            float k = r.Width / 16F;
-            SmoothingMode sm = g.SmoothingMode;
-            g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (Pen p = new Pen(c, Math.Max(1.2F, 1.6F * k)) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round })
-            using (SolidBrush b = new SolidBrush(c))
+            Grid(g, r, c, (p, b, P, R) =>
             {
-                Func<float, float, PointF> P = (x, y) => new PointF(r.X + x * k, r.Y + y * k);
                 if (mode == Mode.Upscale)
                 {
                     g.DrawLines(p, new[] { P(9.5F, 1.5F), P(14.5F, 1.5F), P(14.5F, 6.5F) });
@@ -234,13 +238,12 @@ namespace PacaScale
                 }
                 else
                 {
-                    g.DrawEllipse(p, new RectangleF(r.X + 8 * k, r.Y + 4.5F * k, 7 * k, 7 * k));
+                    g.DrawEllipse(p, R(8, 4.5F, 7, 7));
                     g.DrawLine(p, P(1, 5), P(6, 5));
                     g.DrawLine(p, P(0.5F, 8), P(6, 8));
                     g.DrawLine(p, P(1, 11), P(6, 11));
                 }
-            }
-            g.SmoothingMode = sm;
+            });
         }
     }
 

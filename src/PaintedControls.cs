@@ -328,6 +328,8 @@ namespace PacaScale
         public static int ShadowRoom { get { return UI.S(8); } }
         public int[] Lines;   // hairline ys for stage separators
         public Card() { BackColor = UI.Bg; }
+        /// <summary>The card's own fill; the drop zone tints it.</summary>
+        protected virtual Color Fill { get { return UI.Card; } }
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
@@ -338,7 +340,7 @@ namespace PacaScale
             RectangleF r = new RectangleF(0.5F, 0.5F, Width - 1F, Height - 1F - ShadowRoom);
             float rr = UI.Sf(Radius);
             UI.SoftShadow(g, r, rr, 1.0);
-            UI.FillRound(g, UI.Card, r, rr);
+            UI.FillRound(g, Fill, r, rr);
             UI.StrokeRound(g, UI.Hairline, r, rr, 1F);
             if (Lines != null)
                 using (Pen p = new Pen(UI.Hairline))
