@@ -26,7 +26,11 @@ namespace PacaScale.Tests
             Directory.CreateDirectory(Temp);
             // Account state goes to a folder of the run's own; no licence key is ever written.
             Environment.SetEnvironmentVariable("PACASCALE_ACCOUNT_DIR", Path.Combine(Temp, "account"));
+            // The windows' own update checks go to a closed port here, never to the real feed.
+            Environment.SetEnvironmentVariable("BRIVAVIO_UPDATES_URL", NoFeed);
         }
+
+        public const string NoFeed = "http://127.0.0.1:1/updates.json";
 
         /// <summary>Settings as on a first start, with the intro off and the tour done.</summary>
         public static void FreshSettings()

@@ -16,6 +16,7 @@ namespace PacaScale.Tests
         /// <summary>Serves one feed on loopback while the action runs, with BRIVAVIO_UPDATES_URL pointed at it.</summary>
         private static void WithFeed(string json, Action action)
         {
+            AppHost.FreshSettings();
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -43,7 +44,7 @@ namespace PacaScale.Tests
                 server.Start();
                 Environment.SetEnvironmentVariable("BRIVAVIO_UPDATES_URL", url);
                 try { action(); }
-                finally { Environment.SetEnvironmentVariable("BRIVAVIO_UPDATES_URL", null); http.Stop(); }
+                finally { Environment.SetEnvironmentVariable("BRIVAVIO_UPDATES_URL", AppHost.NoFeed); http.Stop(); }
             }
         }
 
