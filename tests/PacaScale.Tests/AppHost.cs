@@ -72,7 +72,11 @@ namespace PacaScale.Tests
 
         public static T Get<T>(object o, string name) { return (T)Get(o, name); }
 
-        public static void Set(object o, string name, object value) { o.GetType().GetField(name, Any).SetValue(o, value); }
+        public static void Set(object o, string name, object value)
+        {
+            Type t = o as Type ?? o.GetType();
+            t.GetField(name, Any).SetValue(o is Type ? null : o, value);
+        }
 
         public static object Call(object o, string name, params object[] args)
         {

@@ -52,7 +52,7 @@ namespace PacaScale.Tests
                     AppHost.Set(f, "_inW", w); AppHost.Set(f, "_inH", h);
                     factor.SelectedIndex = idx;
                     object[] dims = { 0, 0 };
-                    typeof(MainForm).GetMethod("OutputDims", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(f, dims);
+                    AppHost.Call(f, "OutputDims", dims);
                     return AppHost.Get<int>(f, "Factor") + ":" + dims[0] + "x" + dims[1] + AppHost.Call(f, "OutSuffix");
                 };
                 Assert.Equal("4:2560x1440_PacaScale4x", at(640, 360, 2));
@@ -65,10 +65,10 @@ namespace PacaScale.Tests
 
                 object[] why = { null };
                 at(1920, 1080, 4);
-                Assert.True((bool)typeof(MainForm).GetMethod("TargetNotAbove", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(f, why));
+                Assert.True((bool)AppHost.Call(f, "TargetNotAbove", why));
                 Assert.Equal("This video is already 1920 × 1080, which is 1080p or larger.", why[0]);
                 at(1920, 1080, 5);
-                Assert.False((bool)typeof(MainForm).GetMethod("TargetNotAbove", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(f, why));
+                Assert.False((bool)AppHost.Call(f, "TargetNotAbove", why));
 
                 at(4096, 2160, 0);
                 Assert.False((bool)AppHost.Call(f, "TooLarge", 8192, 4320));
@@ -119,8 +119,8 @@ namespace PacaScale.Tests
                 Sounds.On = false;
                 FinaleForm.On = false;
                 // Read back from the registry, not from this run's cache.
-                typeof(Sounds).GetField("_on", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
-                typeof(FinaleForm).GetField("_on", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+                AppHost.Set(typeof(Sounds), "_on", null);
+                AppHost.Set(typeof(FinaleForm), "_on", null);
                 Assert.False(Sounds.On);
                 Assert.False(FinaleForm.On);
             }
