@@ -29,12 +29,12 @@ namespace PacaScale {
 
     /// <summary>
     /// Play the intro over the host window, calling <paramref name="after"/> once the
-    /// host has been revealed (or immediately, when animation is disabled).
+    /// host has been revealed (or immediately, when animation is disabled or the host is minimized).
     /// </summary>
     public static void Play(Form host, Action after = null) {
-      // With animation disabled, the callback runs synchronously before Play returns, and no form
-      // is created.
-      if (!Anim.Enabled) { if (after != null) after(); return; }
+      // With animation disabled, or over a minimized host that has no area to cover, the callback
+      // runs synchronously before Play returns, and no form is created.
+      if (!Anim.Enabled || host.WindowState == FormWindowState.Minimized) { if (after != null) after(); return; }
       new IntroForm(host) { _after = after }.Show(host);
     }
 

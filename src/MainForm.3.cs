@@ -692,6 +692,7 @@ namespace PacaScale
             // With many inputs there is no single size, so the factor is guessed from the target
             // alone.
             _inW = _inH = 0;
+            SyncQualityToFactor();
             if (_resHint != null) { _resHint.ForeColor = UI.Ink3; _resHint.Text = _queue.Count + " files queued · each saved next to its original (originals never changed)."; }
             UpdateEnhanceEnabled();
             _donePanel.Visible = false;

@@ -81,6 +81,9 @@ namespace PacaScale
                     f.Controls.Add(ty);
                     _tip.SetToolTip(nm, MascotView.Motto(key));
                     _tip.SetToolTip(ty, MascotView.Motto(key));
+                    // The main form's tooltip outlives the dialog, so its entries for these
+                    // controls are removed when the dialog closes.
+                    f.FormClosed += (s, e) => { _tip.SetToolTip(rm, null); _tip.SetToolTip(nm, null); _tip.SetToolTip(ty, null); };
                 }
 
                 // Two button columns with one gap between them. At scale 1: (460 - 56 - 10) / 2 =
@@ -179,6 +182,7 @@ namespace PacaScale
             m.SetBounds((f.ClientSize.Width - iSize) / 2, S(12), iSize, iSize);
             f.Controls.Add(m);
             m.SetMood("biscuit", mood);
+            f.FormClosed += (s, e) => _tip.SetToolTip(m, null);
         }
 
         void AboutLine(Form f, string text, float px, bool semi, Color col, int top, int h)

@@ -52,8 +52,10 @@ namespace PacaScale
             if (Cache.TryGetValue(name, out img)) return img;
             try
             {
-                using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name + ".png"))
-                    img = s == null ? null : new Bitmap(s);
+                // GDI+ reads the image from its stream for as long as the bitmap lives, so the
+                // stream stays open with the cached image.
+                Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(name + ".png");
+                img = s == null ? null : new Bitmap(s);
             }
             catch { img = null; }
             Cache[name] = img;

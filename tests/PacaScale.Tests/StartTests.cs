@@ -31,5 +31,18 @@ namespace PacaScale.Tests
                 Assert.True(AppHost.Get<bool>(f, "_gpuFound"));
             }
         }
+
+        [Fact]
+        public void IntroOverAMinimizedWindowGoesStraightOn()
+        {
+            using (MainForm f = AppHost.Open())
+            {
+                f.WindowState = FormWindowState.Minimized;
+                Assert.True(AppHost.Pump(() => f.WindowState == FormWindowState.Minimized, 2000));
+                bool after = false;
+                IntroForm.Play(f, () => after = true);
+                Assert.True(AppHost.Pump(() => after, 2000));
+            }
+        }
     }
 }
