@@ -286,9 +286,9 @@ namespace PacaScale
             DragEnter += OnDragEnter;
             // Registered after OnDragEnter so it reads the Effect that handler decided on; the
             // drop zone only highlights for accepted drags.
-            DragEnter += delegate(object s, DragEventArgs e) { if (_drop != null) _drop.DragActive = e.Effect != DragDropEffects.None; };
-            DragLeave += delegate { if (_drop != null) _drop.DragActive = false; };
-            DragDrop += delegate { if (_drop != null) _drop.DragActive = false; };
+            DragEnter += OnFormDragEnter;
+            DragLeave += OnFormDragLeave;
+            DragDrop += OnFormDragDrop;
             DragDrop += OnDragDrop;
             KeyDown += OnKey;
             FormClosing += OnClosing;
@@ -313,7 +313,7 @@ namespace PacaScale
             // While the log panel is expanded, a user resize re-bases _logBaseH so the log's extra
             // height is measured from the new window height; self-initiated resizes are excluded
             // so the animation doesn't feed back on itself.
-            Resize += delegate { if (!_selfSizing && _logGrow > 0) _logBaseH = Height - (int)Math.Round(_logA.Value * _logGrow); Relayout(); };
+            Resize += OnFormResize;
             PopulateGpus();
 
             // Mode is set before LoadSettings so settings that depend on the mode's lists have
@@ -344,13 +344,8 @@ namespace PacaScale
             try { SystemEvents.UserPreferenceChanged += OnSystemPrefs; } catch { }
             // The static SystemEvents handler is removed on close; left attached it would keep the
             // form reachable and be invoked after disposal.
-            FormClosed += delegate { try { SystemEvents.UserPreferenceChanged -= OnSystemPrefs; } catch { } };
-            Shown += delegate
-            {
-                Relayout(); CheckInstall();
-                if (IntroOn()) IntroForm.Play(this, StartTourOnce);
-                else StartTourOnce();
-            };
+            FormClosed += OnFormClosedUnhook;
+            Shown += OnFormShown;
         }
 
         protected override Color CaptionColor { get { return UI.Chrome; } }
