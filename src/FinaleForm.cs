@@ -148,8 +148,8 @@ namespace PacaScale {
             // Bars open over 0 to 0.5 s and close over 1.9 to 2.3 s, matching Length.
             var fade = _t > 1.9 ? EaseOut((_t - 1.9) / 0.4) : 0;
             // Bars are 11% of the window height, never less than 64px.
-            var cube = Math.Max(S(64), (int)(h * 0.11));
-            var vis = (int)(cube * reveal * (1 - fade));
+            var barH = Math.Max(S(64), (int)(h * 0.11));
+            var vis = (int)(barH * reveal * (1 - fade));
             using (var black = new SolidBrush(Color.FromArgb(15, 15, 15))) {
                 g.FillRectangle(black, 0, 0, w, vis);
                 g.FillRectangle(black, 0, h - vis, w, vis);
@@ -179,7 +179,7 @@ namespace PacaScale {
             g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             var img = MascotView.Load("spike");
-            var size = cube - S(10);
+            var size = barH - S(10);
             using (var font = Fonts.Make("Switzer", S(24), FontStyle.Regular))
             using (var sub = Fonts.Make("Switzer Medium", S(11), FontStyle.Regular)) {
                 // Spike and the text group are centred together in the bottom bar; Spike
@@ -190,7 +190,7 @@ namespace PacaScale {
                 var gap = S(16);
                 var totalW = size + gap + Math.Max(tw.Width, sw2.Width);
                 var startX = (w - totalW) / 2f;
-                var groupVC = h - vis + (cube - size) / 2f;
+                var groupVC = h - vis + (barH - size) / 2f;
 
                 // Spike starts at 0.25 s. The 1.4 factor finishes the climb at about 0.75 s, while
                 // the hop arc runs until 0.95 s.
@@ -205,7 +205,7 @@ namespace PacaScale {
                 using (var tb = new SolidBrush(Color.FromArgb(a, 250, 250, 250)))
                 using (var sb2 = new SolidBrush(Color.FromArgb((int)(a * 0.6), 250, 250, 250))) {
                     var tx = startX + size + gap + (float)((1 - te) * S(12));
-                    var ty = h - vis + (cube - tw.Height - sw2.Height) / 2f;
+                    var ty = h - vis + (barH - tw.Height - sw2.Height) / 2f;
                     g.DrawString(_cheer, font, tb, tx, ty);
                     g.DrawString(sub1, sub, sb2, tx + S(2), ty + tw.Height - S(2));
                 }

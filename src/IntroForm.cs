@@ -254,17 +254,17 @@ namespace PacaScale {
 
       // ------------------------------------------------------------ the crew
       // Five mascots, each dropping in; Spike is the larger one in the middle.
-      float mask = H * 0.72f;
-      float big = S(64f), sm = S(112f), gap = S(14f);
+      float baseY = H * 0.72f;
+      float crewSide = S(64f), spikeSide = S(112f), gap = S(14f);
       // Four mascots at 64 px, Spike at 112 and four gaps come to 4*64+112+4*14 = 424 px at scale
       // 1.
-      float rowW = big * 4 + sm + gap * 4;
+      float rowW = crewSide * 4 + spikeSide + gap * 4;
       float x = (W - rowW) / 2f;
       g.InterpolationMode = InterpolationMode.HighQualityBicubic;
       for (int i = 0; i < Crew.Length; i++) {
         string c = Crew[i];
         bool spike = c == "spike";
-        float side = spike ? sm : big;
+        float side = spike ? spikeSide : crewSide;
         // The others arrive from the middle outward, 0.08 s per step away from index 2; Spike
         // waits until 1.65 s.
         double start = 1.35 + (spike ? 0.30 : Math.Abs(i - 2) * 0.08);
@@ -281,7 +281,7 @@ namespace PacaScale {
             GraphicsState st = g.Save();
             // The origin is each mascot's bottom centre, so the image is drawn upward from it, and
             // tilt and scale pivot about its feet.
-            g.TranslateTransform(x + side / 2f, (float)(mask + drop));
+            g.TranslateTransform(x + side / 2f, (float)(baseY + drop));
             g.RotateTransform((float)tilt);
             g.ScaleTransform(pop, pop);
             using (ImageAttributes ia = new ImageAttributes()) {
@@ -308,7 +308,7 @@ namespace PacaScale {
         float bw = tx.Width + pad * 2, bh = tx.Height + padY * 2;
         float pop = (float)(0.9 + 0.1 * EaseOutBack(lineU));
         // The pill scales about its horizontal centre and sits just below the mascot baseline.
-        RectangleF r = new RectangleF((W - bw * pop) / 2f, mask + S(18f), bw * pop, bh * pop);
+        RectangleF r = new RectangleF((W - bw * pop) / 2f, baseY + S(18f), bw * pop, bh * pop);
         int a = (int)(255 * Clamp01(lineU * 2));
         using (GraphicsPath gp = Pill(r))
         using (SolidBrush bg = new SolidBrush(Color.FromArgb(a, 15, 15, 15))) {

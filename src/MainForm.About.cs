@@ -56,10 +56,10 @@ namespace PacaScale
                 f.Controls.Add(logo);
 
                 AboutLine(f, "PacaScale", 22f, true, UI.Ink, 110, 32);
-                AboutLine(f, "Version 1.1.1", 13f, false, UI.Ink2, 146, COLGAP);
-                AboutLine(f, "AI video & image upscaling", 13f, false, UI.Ink2, 167, COLGAP);
-                AboutLine(f, "A product of Brivavio Private Limited", 13f, false, UI.Ink2, 188, COLGAP);
-                AboutLine(f, "© 2026 Brivavio Private Limited. Licensed under GNU AGPL v3.", 12f, false, UI.Ink3, 214, COLGAP);
+                AboutLine(f, "Version 1.1.1", 13f, false, UI.Ink2, 146, 20);
+                AboutLine(f, "AI video & image upscaling", 13f, false, UI.Ink2, 167, 20);
+                AboutLine(f, "A product of Brivavio Private Limited", 13f, false, UI.Ink2, 188, 20);
+                AboutLine(f, "© 2026 Brivavio Private Limited. Licensed under GNU AGPL v3.", 12f, false, UI.Ink3, 214, 20);
 
                 AboutLine(f, "MEET THE CREW  ·  FIVE AI MINDS. THREE APPS. ZERO BUSYWORK.", 11f, true, UI.Ink3, 244, 18);
                 var keys = new[] { "spike", "pip", "saffy", "biscuit", "mox" };
@@ -69,10 +69,10 @@ namespace PacaScale
                 for (int ci = 0; ci < keys.Length; ci++)
                 {
                     string key = keys[ci];
-                    var rm = new MascotView { Surface = SurfCard, Tip = _tip };
-                    rm.SetBounds(pad + ci * cw + (cw - S(56)) / 2, S(266), S(56), S(56));
-                    f.Controls.Add(rm);
-                    rm.SetMood(key, key == "spike" ? Mood.Happy : Mood.Idle);
+                    var mascot = new MascotView { Surface = SurfCard, Tip = _tip };
+                    mascot.SetBounds(pad + ci * cw + (cw - S(56)) / 2, S(266), S(56), S(56));
+                    f.Controls.Add(mascot);
+                    mascot.SetMood(key, key == "spike" ? Mood.Happy : Mood.Idle);
                     var nm = new PLabel { Text = MascotView.Label(key), FontPx = 13f, Semibold = true, ForeColor = UI.Ink, Centered = true, Surface = SurfCard };
                     nm.SetBounds(pad + ci * cw, S(324), cw, S(18));
                     f.Controls.Add(nm);
@@ -83,7 +83,7 @@ namespace PacaScale
                     _tip.SetToolTip(ty, MascotView.Motto(key));
                     // The main form's tooltip outlives the dialog, so its entries for these
                     // controls are removed when the dialog closes.
-                    f.FormClosed += (s, e) => { _tip.SetToolTip(rm, null); _tip.SetToolTip(nm, null); _tip.SetToolTip(ty, null); };
+                    f.FormClosed += (s, e) => { _tip.SetToolTip(mascot, null); _tip.SetToolTip(nm, null); _tip.SetToolTip(ty, null); };
                 }
 
                 // Two button columns with one gap between them. At scale 1: (460 - 56 - 10) / 2 =

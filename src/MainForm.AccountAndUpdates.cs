@@ -498,22 +498,22 @@ namespace PacaScale
                     int by = S(212);
                     if (!paid)
                     {
-                        var bub = new PButton { Text = "Upgrade - see plans", Kind = BtnKind.Primary, Radius = 12, Surface = SurfCard, TabIndex = 0 };
-                        bub.SetBounds(gut, by, cardW - 2 * gut, S(44)); by += S(52);
-                        bub.Click += delegate { OpenUrl(BrivavioAccount.PricingUrl); };
-                        f.Controls.Add(bub);
+                        var btnUpgrade = new PButton { Text = "Upgrade - see plans", Kind = BtnKind.Primary, Radius = 12, Surface = SurfCard, TabIndex = 0 };
+                        btnUpgrade.SetBounds(gut, by, cardW - 2 * gut, S(44)); by += S(52);
+                        btnUpgrade.Click += delegate { OpenUrl(BrivavioAccount.PricingUrl); };
+                        f.Controls.Add(btnUpgrade);
                     }
                     if (BrivavioAccount.AccountUrl != null)
                     {
-                        var bma = new PButton { Text = "Manage account", Kind = BtnKind.Outline, Surface = SurfCard, TabIndex = 1 };
-                        bma.SetBounds(gut, by, cardW - 2 * gut, S(40)); by += S(48);
-                        bma.Click += delegate { OpenUrl(BrivavioAccount.AccountUrl); };
-                        f.Controls.Add(bma);
+                        var btnManage = new PButton { Text = "Manage account", Kind = BtnKind.Outline, Surface = SurfCard, TabIndex = 1 };
+                        btnManage.SetBounds(gut, by, cardW - 2 * gut, S(40)); by += S(48);
+                        btnManage.Click += delegate { OpenUrl(BrivavioAccount.AccountUrl); };
+                        f.Controls.Add(btnManage);
                     }
-                    var bso = new PButton { Text = "Sign out on this computer", Kind = BtnKind.Plain, FontPx = 13f, Surface = SurfCard, TabIndex = 2 };
-                    bso.SetBounds(gut, by, cardW - 2 * gut, S(34));
-                    bso.Click += delegate { BrivavioAccount.SignOut(); UpdateAccountButton(); f.Close(); };
-                    f.Controls.Add(bso);
+                    var btnSignOut = new PButton { Text = "Sign out on this computer", Kind = BtnKind.Plain, FontPx = 13f, Surface = SurfCard, TabIndex = 2 };
+                    btnSignOut.SetBounds(gut, by, cardW - 2 * gut, S(34));
+                    btnSignOut.Click += delegate { BrivavioAccount.SignOut(); UpdateAccountButton(); f.Close(); };
+                    f.Controls.Add(btnSignOut);
                 }
 
                 AddBiscuit(f, Mood.Wave);

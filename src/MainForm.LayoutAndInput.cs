@@ -41,50 +41,50 @@ namespace PacaScale
                 int gap = S(10);
                 int right = contentX + contentW;
                 // The done panel holds three buttons side by side: again, then play, then open
-                // folder. `panWTotal` is their widths plus the two gaps between them.
+                // folder. `doneW` is their widths plus the two gaps between them.
                 if (_donePanel.WantVisible)
                 {
-                    int panW = S(136);
-                    int btnW = S(128);
-                    int btn1W = S(132);
-                    int panWTotal = panW + btnW + btn1W + 2 * gap;
-                    _donePanel.SetBounds(right - panWTotal, padY, panWTotal, btnH + bot);
-                    _btnAgain.SetBounds(0, 0, btn1W, btnH);
-                    _btnPlay.SetBounds(btn1W + gap, 0, btnW, btnH);
-                    _btnOpenFolder.SetBounds(btn1W + gap + btnW + gap, 0, panW, btnH + bot);
-                    right -= panWTotal + gap;
+                    int openW = S(136);
+                    int playW = S(128);
+                    int againW = S(132);
+                    int doneW = openW + playW + againW + 2 * gap;
+                    _donePanel.SetBounds(right - doneW, padY, doneW, btnH + bot);
+                    _btnAgain.SetBounds(0, 0, againW, btnH);
+                    _btnPlay.SetBounds(againW + gap, 0, playW, btnH);
+                    _btnOpenFolder.SetBounds(againW + gap + playW + gap, 0, openW, btnH + bot);
+                    right -= doneW + gap;
                 }
                 if (_btnEnhance.WantVisible)
                 {
-                    int panW = S(188);
-                    _btnEnhance.SetBounds(right - panW, padY, panW, btnH + bot);
-                    right -= panW + gap;
+                    int enhanceW = S(188);
+                    _btnEnhance.SetBounds(right - enhanceW, padY, enhanceW, btnH + bot);
+                    right -= enhanceW + gap;
                 }
                 if (_btnCancel.WantVisible)
                 {
-                    int panW = S(112);
-                    _btnCancel.SetBounds(right - panW, padY, panW, btnH);
-                    right -= panW + gap;
+                    int cancelW = S(112);
+                    _btnCancel.SetBounds(right - cancelW, padY, cancelW, btnH);
+                    right -= cancelW + gap;
                 }
                 if (_btnPause.WantVisible)
                 {
-                    int panW = S(112);
-                    _btnPause.SetBounds(right - panW, padY, panW, btnH);
-                    right -= panW + gap;
+                    int pauseW = S(112);
+                    _btnPause.SetBounds(right - pauseW, padY, pauseW, btnH);
+                    right -= pauseW + gap;
                 }
                 if (_btnPreview.WantVisible)
                 {
-                    int panW = S(172);
-                    _btnPreview.SetBounds(right - panW, padY, panW, btnH);
-                    right -= panW + gap;
+                    int previewW = S(172);
+                    _btnPreview.SetBounds(right - previewW, padY, previewW, btnH);
+                    right -= previewW + gap;
                 }
                 int detailsW = S(98);
                 _btnDetails.SetBounds(right - detailsW, padY + S(4), detailsW, S(QROW));
                 right -= detailsW + S(14);
                 int statRight = right;
-                int segMethodW = S(60);
-                _mascot.SetBounds(contentX - S(6), S(4), segMethodW, S(62));
-                int statLeft = contentX + segMethodW + S(4);
+                int mascotW = S(60);
+                _mascot.SetBounds(contentX - S(6), S(4), mascotW, S(62));
+                int statLeft = contentX + mascotW + S(4);
                 // `Math.Max` keeps the labels at least `S(40)` wide even when the buttons take up
                 // all the room.
                 _lblStage.SetBounds(statLeft, S(11), Math.Max(S(40), statRight - statLeft), S(24));
@@ -175,11 +175,11 @@ namespace PacaScale
                 _modeList.SetBounds(1, S(6), cardW - 2, 3 * S(MODE_ROW));
                 y += _modeCard.Height;
 
-                int idd = S(14);  // right column starts its own header row
+                int rightY = S(14);  // right column starts its own header row
                 {
-                    _setHdr.SetBounds(rightX + S(4), idd, rightW - S(8), hdrH);
-                    idd += S(24);
-                    _setCard.SetBounds(rightX, idd, rightW, 4 * rowH + shadow);
+                    _setHdr.SetBounds(rightX + S(4), rightY, rightW - S(8), hdrH);
+                    rightY += S(24);
+                    _setCard.SetBounds(rightX, rightY, rightW, 4 * rowH + shadow);
                     _setCard.Lines = new[] { rowH, 2 * rowH, 3 * rowH };
                     int lblX = S(18);
                     int lblW = S(92);
@@ -193,12 +193,12 @@ namespace PacaScale
                     int btnW = S(84);
                     _btnOut.SetBounds(rightW - S(12) - btnW, 3 * rowH + (rowH - pickH) / 2, btnW, pickH);
                     _txtOutput.SetBounds(S(84), 3 * rowH + (rowH - pickH) / 2, _btnOut.Left - S(8) - S(84), pickH);
-                    idd += _setCard.Height + S(6);
+                    rightY += _setCard.Height + S(6);
                 }
                 {
                     double advF = _advA.Value;
                     int advH = (int)Math.Round(advF * 2 * rowH);
-                    _advCard.SetBounds(rightX, idd, rightW, rowH + advH + shadow);
+                    _advCard.SetBounds(rightX, rightY, rightW, rowH + advH + shadow);
                     _advHead.Open = advF;
                     _advHead.SetBounds(S(8), S(6), rightW - S(16), rowH - S(12));
                     int advPad = S(6);
@@ -215,17 +215,17 @@ namespace PacaScale
                     _chkGpuEnc.SetBounds(S(18) - advPad, rowH + S(4) - 1, rightW - S(18) - S(14), rowH - S(10));
                     _advHead.Invalidate();
                     _advCard.Invalidate();
-                    idd += _advCard.Height + S(2);
+                    rightY += _advCard.Height + S(2);
                 }
                 {
-                    int py = idd;
-                    _note.SetBounds(rightX + S(4), py, rightW - S(8), S(COLGAP));
+                    int py = rightY;
+                    _note.SetBounds(rightX + S(4), py, rightW - S(8), S(20));
                     py += S(22);
-                    idd = Math.Max(idd, py);
+                    rightY = Math.Max(rightY, py);
                 }
                 // The content height is the taller of the two columns, so the scroll range covers
                 // both.
-                int natH = Math.Max(y, idd) + S(6);
+                int natH = Math.Max(y, rightY) + S(6);
                 Point sc = _body.AutoScrollPosition;
                 // The offset includes `AutoScrollPosition`, which is negative when scrolled, so
                 // the content keeps its scrolled place after relayout.
@@ -505,12 +505,12 @@ namespace PacaScale
             _gpuFound = labels.Count > 0;
             _gpusDetected = labels.Count > 0;
             if (labels.Count == 0) { labels.Add("Default GPU"); }
-            List<string> dml = new List<string>();
-            for (int i = 0; i < labels.Count; i++) { dml.Add(i + "  —  " + labels[i]); }
-            _cboGpu.SetItems(dml);
+            List<string> items = new List<string>();
+            for (int i = 0; i < labels.Count; i++) { items.Add(i + "  —  " + labels[i]); }
+            _cboGpu.SetItems(items);
             // The preferred index is capped to the list, so a device number beyond the listed
             // names selects the last entry.
-            _cboGpu.SelectedIndex = Math.Min(discrete, dml.Count - 1);
+            _cboGpu.SelectedIndex = Math.Min(discrete, items.Count - 1);
             _cboGpu.Invalidate();
             UpdateGpuEncState();
             SyncAdvanced();

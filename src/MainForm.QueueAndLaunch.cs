@@ -218,7 +218,7 @@ partial class MainForm : PForm {
                 // The probe gets 6 seconds and is killed after that. The output collected so far
                 // is still parsed.
                 if (!p.WaitForExit(6000)) { try { p.Kill(); } catch { } }
-                th.Join(DEF_W);
+                th.Join(1000);
                 // Reads the first "width,height" pair, e.g. "1920,1080" gives _inW=1920 and
                 // _inH=1080. Nothing matching leaves both at 0.
                 var m = Regex.Match(o ?? "", @"(\d+)\s*,\s*(\d+)");
@@ -436,9 +436,9 @@ partial class MainForm : PForm {
         try {                                     // never overwrite an earlier + existing file
             string dir = Path.GetDirectoryName(outp) ?? "", b = Path.GetFileNameWithoutExtension(outp), e = Path.GetExtension(outp);
             // Numbered names go "name (2).ext", "name (3).ext" and so on until a free name is
-            // found. The counter is capped by DEF_W, and if that cap is reached the last name
+            // found. The counter is capped at 1000, and if that cap is reached the last name
             // tried is used.
-            for (int k = 2; File.Exists(outp) && k < DEF_W; k++) outp = Path.Combine(dir, b + " (" + k + ")" + e);
+            for (int k = 2; File.Exists(outp) && k < 1000; k++) outp = Path.Combine(dir, b + " (" + k + ")" + e);
         } catch { }
         // Skip (don't abort) anything that can't usefully/safely be enhanced, and keep the rest of the queue going.
         int ow, oh; OutputDims(out ow, out oh);

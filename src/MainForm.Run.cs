@@ -366,10 +366,10 @@ namespace PacaScale
             if (IsImagePath(current))
             {
                 bool jpg = (ext == ".jpg" || ext == ".jpeg");
-                bool hq = (FmtIndexFor(true) == 2);
+                bool smaller = FmtIndexFor(true) == 2;
                 // For JPEG, -q:v is lower-is-better, so the value is 6 when FmtIndexFor(true) is 2
                 // and 2 otherwise; -update 1 writes a single image file.
-                attempts.Add(vfOpts + (jpg ? "-q:v " + (hq ? "6" : "2") + " " : "") + "-frames:v 1 -update 1 \"" + tmp + "\"");
+                attempts.Add(vfOpts + (jpg ? "-q:v " + (smaller ? "6" : "2") + " " : "") + "-frames:v 1 -update 1 \"" + tmp + "\"");
             }
             else
             {
@@ -638,8 +638,8 @@ namespace PacaScale
             // Setting ES_CONTINUOUS alone lifts the keep-awake request made for the run.
             try { SetThreadExecutionState(ES_CONTINUOUS); } catch { }
 
-            bool OutputExists = false;
-            try { OutputExists = File.Exists(_lastOutput) && new FileInfo(_lastOutput).Length > 0; }
+            bool outputExists = false;
+            try { outputExists = File.Exists(_lastOutput) && new FileInfo(_lastOutput).Length > 0; }
             catch { }
 
             if (_cancelRequested)
@@ -661,7 +661,7 @@ namespace PacaScale
                 return;
             }
 
-            if (code == 0 && OutputExists)
+            if (code == 0 && outputExists)
             {
                 CommitUse();
                 RefreshAccount();

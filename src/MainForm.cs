@@ -787,8 +787,8 @@ namespace PacaScale
                             int qi = Convert.ToInt32(qo);
                             if (qi >= 0 && qi < _cboQuality.Items.Count) _cboQuality.SelectedIndex = qi;
                         }
-                        object deo = k.GetValue("GpuEnc");
-                        if (deo != null) _gpuEncPref = Convert.ToInt32(deo);
+                        object eo = k.GetValue("GpuEnc");
+                        if (eo != null) _gpuEncPref = Convert.ToInt32(eo);
                         object tv = k.GetValue("ThemeV2");
                         if (tv != null) darkVal = Convert.ToInt32(tv) != 0;
                         object av = k.GetValue("Advanced");

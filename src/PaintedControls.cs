@@ -235,20 +235,20 @@ namespace PacaScale
             float cx = AlignRight ? Width - capW - 0.5F : 0.5F;
             _capsule = new RectangleF(cx, 0.5F, capW, Height - 1F);
             float r = UI.Sf(9);
-            double e1 = HoverA.Value, e2 = PressA.Value;
+            double hov = HoverA.Value, pr = PressA.Value;
             Color fill = UI.Dark ? UI.Surface2 : UI.Surface2;
             if (!UI.HighContrast)
             {
                 // Hover and press each add up to 10% accent, so both at full give a 20% tint.
-                fill = UI.Over(fill, UI.A(Color.FromArgb(255, UI.Accent), 0.10 * e1 + 0.10 * e2));
+                fill = UI.Over(fill, UI.A(Color.FromArgb(255, UI.Accent), 0.10 * hov + 0.10 * pr));
                 UI.FillRound(g, fill, _capsule, r);
-                UI.StrokeRound(g, UI.Mix(UI.Hairline, UI.A(Color.FromArgb(255, UI.Accent), 0.55), e1 * 0.8), _capsule, r, 1F);
+                UI.StrokeRound(g, UI.Mix(UI.Hairline, UI.A(Color.FromArgb(255, UI.Accent), 0.55), hov * 0.8), _capsule, r, 1F);
             }
             else
             {
                 // In high contrast only an outline is drawn. It becomes a 2px highlight once hover
                 // passes halfway.
-                UI.StrokeRound(g, e1 > 0.5 ? SystemColors.Highlight : SystemColors.WindowText, _capsule, r, e1 > 0.5 ? 2F : 1F);
+                UI.StrokeRound(g, hov > 0.5 ? SystemColors.Highlight : SystemColors.WindowText, _capsule, r, hov > 0.5 ? 2F : 1F);
             }
             Color ink = Enabled ? UI.Ink : UI.Ink3;
             UI.Text(g, SelectedText, f, new Rectangle((int)cx + pad, 0, capW - pad - inner - chev - gap, Height),
