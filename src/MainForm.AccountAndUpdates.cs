@@ -38,7 +38,7 @@ namespace PacaScale
                     if (resizing.Length > 0 && File.Exists(resizing)) File.Delete(resizing);
                     break;
                 }
-                catch { System.Threading.Thread.Sleep(200); }
+                catch { Thread.Sleep(200); }
             }
         }
 

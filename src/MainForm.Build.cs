@@ -199,7 +199,7 @@ namespace PacaScale
             };
             // The mode is read from the sender, so the handler does not depend on the captured
             // loop variable.
-            foreach (ModeRow r in _rows) { ModeRow rr = r; rr.Picked += delegate(object s, EventArgs e) { UpdateMode(((ModeRow)s).Mode); }; }
+            foreach (ModeRow r in _rows) r.Picked += delegate(object s, EventArgs e) { UpdateMode(((ModeRow)s).Mode); };
             _modeList = new ModeList(_rows) { Surface = SurfCard, TabIndex = 0 };
             _modeCard.Controls.Add(_modeList);
 

@@ -140,8 +140,7 @@ namespace PacaScale
                 int rowH = S(ROW_H);
 
                 int hdrH = S(18);
-                int headerBaseY = S(14);
-                int y = headerBaseY;
+                int y = S(14);
                 _inHeader.SetBounds(x + S(4), y, cardW - S(8), S(18));
                 y += S(24);  // heading-to-card gap
 
@@ -217,12 +216,8 @@ namespace PacaScale
                     _advCard.Invalidate();
                     rightY += _advCard.Height + S(2);
                 }
-                {
-                    int py = rightY;
-                    _note.SetBounds(rightX + S(4), py, rightW - S(8), S(20));
-                    py += S(22);
-                    rightY = Math.Max(rightY, py);
-                }
+                _note.SetBounds(rightX + S(4), rightY, rightW - S(8), S(20));
+                rightY += S(22);
                 // The content height is the taller of the two columns, so the scroll range covers
                 // both.
                 int natH = Math.Max(y, rightY) + S(6);
@@ -442,13 +437,13 @@ namespace PacaScale
         {
             bool ok = _txtInput.Text.Trim().Length > 0;
             // Enhance stays disabled during a run or a preview, even when an input is set.
-            _btnEnhance.Enabled = _running || _previewing ? false : ok;
+            _btnEnhance.Enabled = !_running && !_previewing && ok;
             SyncDrop();
             _btnEnhance.Invalidate();
             if (_btnPreview != null)
             {
                 LayoutFooter();  // shows or hides the preview button
-                _btnPreview.Enabled = !_running && !_previewing && ok != false && _mode != Mode.Smooth;
+                _btnPreview.Enabled = !_running && !_previewing && ok && _mode != Mode.Smooth;
                 _btnPreview.Invalidate();
             }
         }
@@ -471,7 +466,7 @@ namespace PacaScale
                     StreamReader sro = p.StandardOutput, ser = p.StandardError;
                     // Each pipe is read on its own thread, so neither one filling up can hold the
                     // process back before it exits.
-                    Thread r1 = new Thread(delegate() { try { so = sro.ReadToEnd(); } catch { } }) { IsBackground = true };  // both pipes are drained concurrently so a full buffer can't stall the engine
+                    Thread r1 = new Thread(delegate() { try { so = sro.ReadToEnd(); } catch { } }) { IsBackground = true };
                     r1.Start();
                     Thread r2 = new Thread(delegate() { try { se = ser.ReadToEnd(); } catch { } }) { IsBackground = true };
                     r2.Start();

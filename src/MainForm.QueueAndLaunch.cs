@@ -235,7 +235,7 @@ partial class MainForm : PForm {
             // The scale is clamped between 1 and Factor. For example, a 1280×720 source aiming at
             // 2160 with Factor 2 asks for 3.0, gets 2.0, and produces 2560×1440.
             double s = (double)TargetShort / Math.Min(_inW, _inH);
-            s = Math.Max(1.0, Math.Min((double)Factor, s));
+            s = Math.Max(1.0, Math.Min(Factor, s));
             w = Even((int)Math.Round(_inW * s));
             h = Even((int)Math.Round(_inH * s));
         } else { w = _inW * Factor; h = _inH * Factor; }
@@ -334,7 +334,7 @@ partial class MainForm : PForm {
             catch { Warn("Can't replace the output file — it may be open in another program (for example a video player). Close it and try again."); return; }
         }
         if (!CanWriteTo(outp)) {
-            Warn("PacaScale can't save into that folder:\n" + ((Path.GetDirectoryName(outp) ?? "")) + "\n\nIt may be read-only (a DVD, a locked or shared folder) or the disk may be full.\nUse the output box to choose another place to save the result.");
+            Warn("PacaScale can't save into that folder:\n" + (Path.GetDirectoryName(outp) ?? "") + "\n\nIt may be read-only (a DVD, a locked or shared folder) or the disk may be full.\nUse the output box to choose another place to save the result.");
             return;
         }
         if (!BeginUse()) return;
@@ -401,7 +401,7 @@ partial class MainForm : PForm {
         SetRunning(true);
         _bar.Marquee = true;
         // An encode can run for hours: keep the PC from going to sleep (continuous + system required).
-        try { SetThreadExecutionState(0x80000001u); } catch { }
+        try { SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED); } catch { }
         Taskbar.State(Handle, 1);   // indeterminate
         _lblStage.ForeColor = UI.Ink;
         _lblStage.Text = "Preparing…";
@@ -532,5 +532,5 @@ partial class MainForm : PForm {
         }
         return sb.ToString();
     }
-};
+}
 }

@@ -236,7 +236,7 @@ namespace PacaScale
             _capsule = new RectangleF(cx, 0.5F, capW, Height - 1F);
             float r = UI.Sf(9);
             double hov = HoverA.Value, pr = PressA.Value;
-            Color fill = UI.Dark ? UI.Surface2 : UI.Surface2;
+            Color fill = UI.Surface2;
             if (!UI.HighContrast)
             {
                 // Hover and press each add up to 10% accent, so both at full give a 20% tint.
